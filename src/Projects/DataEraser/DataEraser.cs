@@ -15,6 +15,7 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.Managers.DorrevioVolume;
 using Dorrevio.Net.Managers.Authentication;
+using AuthenticationManager = Dorrevio.Net.Managers.Authentication.AuthenticationManager;
 using Dorrevio.Net.Managers.ContainerAudit;
 using Dorrevio.Net.Models.Security.Authentication;
 using Dorrevio.Net.Settings;

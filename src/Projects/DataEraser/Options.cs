@@ -17,7 +17,7 @@ namespace Dorrevio.Service.DataEraser
         public string MaxSize { get; set; }
 
         [Option('c', "conf", Required = false,
-            HelpText = "Configuration file path (default ~/.config/cbu/dataeraser.yaml).")]
+            HelpText = "Configuration file path (default ~/.config/cbu/expire.yaml).")]
         public string ConfigName { get; set; }
 
         [Option('w', "wait", Required = false, HelpText = "Wait N seconds before executing (default 5 , max 20)")]

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
+using CommandLine;
 
 using Dorrevio.Net.Utility;
 using static Dorrevio.Net.Utility.DorrevioUtil;

@@ -1,0 +1,8 @@
+using Dorrevio.Net.Models.Security.Authentication;
+
+namespace Dorrevio.Net.ViewModels.Authentication
+{
+    public class AppUserAuthViewModel : AppUserCredentials
+    {
+    }
+}
