@@ -406,7 +406,7 @@ namespace Dorrevio.Service.DataEraser
                         results.ok++;
                     } catch (Exception e) when (e.IsAuthErr()) {
                         string s = "Auth failure deleting " + todo_desc;
-                        s = $"{s} (" + (((e is WebException) ? ((WebException)e).Summary() : null) ?? e.Message) + ")";
+                        s = $"{s} (" + ((e as WebException)?.Summary() ?? e.Message) + ")";
                         log.Error($"{results:progress} {s}");
                         deleter = (DeletedAgent) => throw new DelFailed("owner failed auth");
                         results.failed += 1;
@@ -453,8 +453,7 @@ namespace Dorrevio.Service.DataEraser
             if (agent.HostServerType == HostServerType.OpenStack) {
                 OpenStackServers openStackServers 
                     = new OpenStackServers(agent.CloudServersBaseUrl);
-                var s = openStackServers.ServerExists(agent.HostServerId);
-                return s;
+                return openStackServers.ServerExists(agent.HostServerId);
             }
             return false;
         }

@@ -28,7 +28,7 @@ namespace Dorrevio.Service.DataEraser
         static void ParseOptions(Options _opts)
         {
             _mOptions = _opts;
-            _mConfigName = _opts.ConfigName ?? null;
+            _mConfigName = _opts.ConfigName;
 
             if (!String.IsNullOrEmpty(_mConfigName) && !System.IO.File.Exists(_mConfigName)) {
                 log.Fatal("Config file not found: " + _mConfigName);
