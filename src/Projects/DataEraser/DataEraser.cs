@@ -408,7 +408,7 @@ namespace Dorrevio.Service.DataEraser
                         string s = "Auth failure deleting " + todo_desc;
                         s = $"{s} (" + ((e as WebException)?.Summary() ?? e.Message) + ")";
                         log.Error($"{results:progress} {s}");
-                        deleter = (DeletedAgent) => throw new DelFailed("owner failed auth");
+                        deleter = a => throw new DelFailed("owner failed auth");
                         results.failed += 1;
                     } catch (DrySkip e) {
                         log.Info($"{results:progress} {e.Message})");

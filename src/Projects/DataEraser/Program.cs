@@ -108,10 +108,10 @@ namespace Dorrevio.Service.DataEraser
                 log4net.GlobalContext.Properties["_Environment"]
                                    = YamlConfManager.GetScalarValue("appSetting", "ApplicationEnv");
 
-                DataEraser rbx = new DataEraser(_mWaitSecondsBeforeExecution,
-                                                _mMode,
-                                                _mOptions.MaxSize);
-                rbx.Run(_mOptions.Limit, _mOptions.SkipTo);
+                DataEraser eraser = new DataEraser(_mWaitSecondsBeforeExecution,
+                                                   _mMode,
+                                                   _mOptions.MaxSize);
+                eraser.Run(_mOptions.Limit, _mOptions.SkipTo);
 
             } catch (UserAborted e) {                      // Intentional stops
                 log.Info(e.Message);
